@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using Xunit;
+
+namespace SolmeTix.MaskedEdit.Tests
+{
+    public class TypingTests
+    {
+        [Theory]
+        [InlineData("(000) 000-0000", "555a1234567", "(555) 123-4567")]
+        [InlineData(">AA-00", "ab12", "AB-12")]
+        [InlineData("<LL>LL", "aBbCD", "abCD")]
+        [InlineData("99#", "1 -", "1 -")]
+        [InlineData("aCl", "1 x", "1 x")]
+        [InlineData("(000)", "(12)3", "(123)")]
+        [InlineData(@"\0\A-0", "7", "0A-7")]
+        public void TypingIntoAFixedMask(string mask, string keys, string text)
+        {
+            var field = Host.Field(mask);
+            field.Type(keys);
+            Assert.Equal(text, field.Text);
+        }
+
+        [Theory]
+        [InlineData(@"\d{3}-\d{2,4}", "12345678", "123-4567")]
+        [InlineData(@"(ab|cd)\d", "cd5", "cd5")]
+        [InlineData(@"[A-C]\w\s\d", "Bx 5", "Bx 5")]
+        [InlineData(@"\d+", "12345", "12345")]
+        [InlineData(@"\d{2,}", "1234", "1234")]
+        [InlineData(@"a?\d", "a1", "a1")]
+        [InlineData(@"\d*x", "12x", "12x")]
+        public void TypingIntoARegExMask(string mask, string keys, string text)
+        {
+            var field = Host.Field(mask, MaskType.RegEx);
+            field.Type(keys);
+            Assert.Equal(text, field.Text);
+        }
+
+        [Fact]
+        public void WithoutAMaskCharactersGoInAsTyped()
+        {
+            var field = Host.Field(null);
+            field.Type("a1 -b");
+            Assert.Equal("a1 -b", field.Text);
+            Assert.Equal("a1 -b", field.Value);
+        }
+
+        [Fact]
+        public void ARejectedKeyRaisesMaskInputRejectedAndLeavesTheText()
+        {
+            var field = Host.Field("(000) 000-0000");
+            var rejected = new List<MaskInputRejectedEventArgs>();
+            field.MaskInputRejected += (s, e) => rejected.Add(e);
+            field.Type("555a");
+            Assert.Equal("(555) ___-____", field.Text);
+            var rejection = Assert.Single(rejected);
+            Assert.Equal(MaskedTextResultHint.DigitExpected, rejection.RejectionHint);
+        }
+
+        [Theory]
+        [InlineData(MaskFormat.ExcludePromptAndLiterals, "555")]
+        [InlineData(MaskFormat.IncludeLiteralsAndPrompts, "(555) ___-____")]
+        [InlineData(MaskFormat.IncludeLiteralsAndExcludePrompts, "(555) -")]
+        [InlineData(MaskFormat.ExcludeLiteralsAndIncludePrompts, "555_______")]
+        public void TheValueFollowsValueMaskFormat(MaskFormat format, string value)
+        {
+            var field = Host.Field("(000) 000-0000", MaskType.None, format);
+            field.Type("555");
+            Assert.Equal(value, field.Value);
+        }
+
+        [Fact]
+        public void BackspaceDeleteAndPaste()
+        {
+            var field = Host.Field("(000) 000-0000");
+            field.Type("5551234567\b\b");
+            Assert.Equal("(555) 123-45__", field.Text);
+            Assert.Equal("55512345", field.Value);
+
+            field.Select(6, 9);
+            field.DeleteBackward();
+            Assert.Equal("(555) ___-45__", field.Text);
+
+            var empty = Host.Field("(000) 000-0000");
+            UIKit.UIPasteboard.General.String = "5551234567";
+            empty.Paste(null);
+            Assert.Equal("(555) 123-4567", empty.Text);
+        }
+
+        [Fact]
+        public void SettingValueFromCode()
+        {
+            var field = Host.Field("(000) 000-0000");
+            int changes = 0;
+            field.ValueChanged += (s, e) => changes++;
+            field.Value = "5551234567";
+            Assert.Equal("(555) 123-4567", field.Text);
+            Assert.Equal(1, changes);
+            field.Value = "5551234567";
+            Assert.Equal(1, changes);
+        }
+    }
+}
