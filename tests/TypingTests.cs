@@ -99,5 +99,19 @@ namespace SolmeTix.MaskedEdit.Tests
             field.Value = "5551234567";
             Assert.Equal(1, changes);
         }
+
+        [Fact]
+        public void DeletingInARegExMask()
+        {
+            var field = Host.Field(@"\d{3}-\d{2,4}", MaskType.RegEx);
+            field.Type("1234567\b");
+            Assert.Equal("123-456", field.Text);
+            field.Type("\b\b\b");
+            Assert.Equal("123-__", field.Text);
+            field.Select(1, 1);
+            field.DeleteForward();
+            Assert.Equal("1_3-__", field.Text);
+            Assert.Equal("13", field.Value);
+        }
     }
 }

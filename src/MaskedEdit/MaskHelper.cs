@@ -1998,7 +1998,7 @@ namespace SolmeTix.MaskedEdit
             updatedProperties = new Dictionary<MaskProperties, string>();
             while (!isMatched && caretIndex != -1 && caretIndex >= optionalIndex)
             {
-                for (int i = optionalIndex; i <= caretIndex; i++)
+                for (int i = caretIndex; i >= optionalIndex; i--)
                 {
                     MaskProperties property = maskedEdit.MaskWrapper[i];
                     if (property.IsGrouping)
