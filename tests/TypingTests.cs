@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using UIKit;
 using Xunit;
 
 namespace SolmeTix.MaskedEdit.Tests
@@ -55,6 +56,23 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal("(555) ___-____", field.Text);
             var rejection = Assert.Single(rejected);
             Assert.Equal(MaskedTextResultHint.DigitExpected, rejection.RejectionHint);
+            Assert.Equal(6, rejection.Position);
+        }
+
+        [Theory]
+        [InlineData("#", MaskType.None, "a", MaskedTextResultHint.SignedDigitExpected, 0)]
+        [InlineData("L", MaskType.None, "1", MaskedTextResultHint.LetterExpected, 0)]
+        [InlineData("A", MaskType.None, "-", MaskedTextResultHint.AlphanumericCharacterExpected, 0)]
+        [InlineData("0", MaskType.None, "12", MaskedTextResultHint.UnavailableEditPosition, 1)]
+        [InlineData(@"\d{3}-\d{2,4}", MaskType.RegEx, "12345678", MaskedTextResultHint.UnavailableEditPosition, 8)]
+        public void TheRejectionHintNamesWhatTheSlotExpects(string mask, MaskType maskType, string keys, MaskedTextResultHint hint, int position)
+        {
+            var field = Host.Field(mask, maskType);
+            MaskInputRejectedEventArgs rejection = null;
+            field.MaskInputRejected += (s, e) => rejection = e;
+            field.Type(keys);
+            Assert.Equal(hint, rejection.RejectionHint);
+            Assert.Equal(position, rejection.Position);
         }
 
         [Theory]
@@ -70,7 +88,7 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Fact]
-        public void BackspaceDeleteAndPaste()
+        public void DeletingInAFixedMask()
         {
             var field = Host.Field("(000) 000-0000");
             field.Type("5551234567\b\b");
@@ -80,11 +98,41 @@ namespace SolmeTix.MaskedEdit.Tests
             field.Select(6, 9);
             field.DeleteBackward();
             Assert.Equal("(555) ___-45__", field.Text);
+            Assert.Equal(6, field.Caret());
 
-            var empty = Host.Field("(000) 000-0000");
-            UIKit.UIPasteboard.General.String = "5551234567";
-            empty.Paste(null);
-            Assert.Equal("(555) 123-4567", empty.Text);
+            field.Select(1, 1);
+            field.DeleteForward();
+            Assert.Equal("(_55) ___-45__", field.Text);
+            Assert.Equal(2, field.Caret());
+        }
+
+        [Fact]
+        public void BackspaceOverALiteralClearsTheSlotBeforeIt()
+        {
+            var field = Host.Field("(000) 000-0000");
+            field.Type("5551234");
+            field.Select(10, 10);
+            field.DeleteBackward();
+            Assert.Equal("(555) 12_-4___", field.Text);
+            Assert.Equal(8, field.Caret());
+        }
+
+        [Fact]
+        public void PastingGoesThroughTheMaskAndDropsWhatDoesNotFit()
+        {
+            var field = Host.Field("(000) 000-0000");
+            int rejections = 0;
+            field.MaskInputRejected += (s, e) => rejections++;
+            UIPasteboard.General.String = "5551234567";
+            field.Paste(null);
+            Assert.Equal("(555) 123-4567", field.Text);
+
+            field.Select(1, 4);
+            UIPasteboard.General.String = "8x7";
+            field.Paste(null);
+            Assert.Equal("(87_) 123-4567", field.Text);
+            Assert.Equal(1, rejections);
+            Assert.Equal("871234567", field.Value);
         }
 
         [Fact]
@@ -112,6 +160,26 @@ namespace SolmeTix.MaskedEdit.Tests
             field.DeleteForward();
             Assert.Equal("1_3-__", field.Text);
             Assert.Equal("13", field.Value);
+        }
+
+        [Fact]
+        public void TheValueIsReplayedWhenTheMaskOrItsSettingsChange()
+        {
+            var field = new MaskedEdit();
+            var frame = new MaskedEditorFrame { Text = "5551234567", Mask = "(000) 000-0000" };
+            Host.Attach(field, frame);
+            Assert.Equal("(555) 123-4567", field.Text);
+
+            frame.Mask = "000-0000000";
+            Assert.Equal("555-1234567", field.Text);
+            frame.MaskType = MaskType.RegEx;
+            frame.Mask = @"\d{3}-\d{7}";
+            Assert.Equal("555-1234567", field.Text);
+            Assert.Equal("5551234567", frame.Text);
+
+            frame.MaskFormat = MaskFormat.IncludeLiteralsAndPrompts;
+            Assert.Equal("555-1234567", field.Value);
+            Assert.Equal(field.Value, frame.Text);
         }
     }
 }
