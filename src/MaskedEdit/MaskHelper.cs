@@ -781,6 +781,9 @@ namespace SolmeTix.MaskedEdit
         internal void SetValueFromText()
         {
             string value = string.Empty;
+            // In password mode MaskedText holds PasswordChar, so the RegEx branches read the real
+            // characters from MaskData.
+            string text = maskedEdit.PasswordChar == char.MinValue ? maskedEdit.MaskedText : GenerateTextForPassword(false);
 
             if (string.IsNullOrEmpty(maskedEdit.Mask))
             {
@@ -818,7 +821,7 @@ namespace SolmeTix.MaskedEdit
                     {
                         // In RegEx mode literals are stripped by text match rather than by
                         // position. A typed character equal to a literal is removed too.
-                        value = RemoveLiteralCharacters(maskedEdit.MaskedText);
+                        value = RemoveLiteralCharacters(text);
                     }
                 }
                 else
@@ -835,7 +838,7 @@ namespace SolmeTix.MaskedEdit
                     {
                         // The comparison ignores case. With a letter as PromptChar, the same
                         // letter typed in either case is removed as well.
-                        value = RemoveLiteralCharacters(maskedEdit.MaskedText.Replace(maskedEdit.PromptChar.ToString(), 
+                        value = RemoveLiteralCharacters(text.Replace(maskedEdit.PromptChar.ToString(), 
                             string.Empty, StringComparison.OrdinalIgnoreCase));
                     }
                 }
