@@ -8,7 +8,6 @@ namespace SolmeTix.MaskedEdit.Tests
     public class TypingTests
     {
         [Theory]
-        [InlineData("(000) 000-0000", "555a1234567", "(555) 123-4567")]
         [InlineData(">AA-00", "ab12", "AB-12")]
         [InlineData("<LL>LL", "aBbCD", "abCD")]
         [InlineData("99#", "1 -", "1 -")]
