@@ -36,6 +36,8 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal("(555) ___-____", field.Text);
             field.HidePromptOnLeave = true;
             Assert.Equal("(555) -", field.Text);
+            field.Value = "1";
+            Assert.Equal("(1) -", field.Text);
         }
 
         [Fact]
