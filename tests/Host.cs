@@ -1,6 +1,9 @@
 using SolmeTix;
-using SolmeTix.MaskedEdit;
 using UIKit;
+using Xunit;
+
+// The stand-in pasteboard is shared by the whole process, as UIKit's general pasteboard is.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolmeTix.MaskedEdit.Tests
 {

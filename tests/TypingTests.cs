@@ -43,6 +43,10 @@ namespace SolmeTix.MaskedEdit.Tests
             field.Type("a1 -b");
             Assert.Equal("a1 -b", field.Text);
             Assert.Equal("a1 -b", field.Value);
+            field.Select(1, 3);
+            field.Cut(null);
+            Assert.Equal("1 ", UIPasteboard.General.String);
+            Assert.Equal("a-b", field.Value);
         }
 
         [Fact]
@@ -64,6 +68,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData("A", MaskType.None, "-", MaskedTextResultHint.AlphanumericCharacterExpected, 0)]
         [InlineData("0", MaskType.None, "12", MaskedTextResultHint.UnavailableEditPosition, 1)]
         [InlineData(@"\d{3}-\d{2,4}", MaskType.RegEx, "12345678", MaskedTextResultHint.UnavailableEditPosition, 8)]
+        [InlineData(@"(\d\d|[a-z])", MaskType.RegEx, "#", MaskedTextResultHint.AlphanumericCharacterExpected, 0)]
         public void TheRejectionHintNamesWhatTheSlotExpects(string mask, MaskType maskType, string keys, MaskedTextResultHint hint, int position)
         {
             var field = Host.Field(mask, maskType);
