@@ -1988,8 +1988,8 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
-        /// After a backspace, re-fits the typed data across elements from optionalIndex to
-        /// caretIndex. Each element takes characters from the end of the data. On failure, the
+        /// After a backspace, re-fits the typed data across elements, walking from caretIndex back
+        /// to optionalIndex. Each element takes characters from the end of the data. On failure, the
         /// range end moves one element left and retries. It gives up, returning false, if a group
         /// is in range or no split consumes all the data. On success the new data is committed and
         /// the selection set.
