@@ -36,6 +36,23 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal(text, field.Text);
         }
 
+        [Theory]
+        [InlineData(@"\(\d{3}\) \d{3}", "555123", "(555) 123")]
+        [InlineData(@"\(\d{3}\) \d{3}", "(555) 123", "(555) 123")]
+        [InlineData(@"\+\d{2}", "49", "+49")]
+        public void TheFirstKeySkipsALeadingLiteral(string mask, string keys, string text)
+        {
+            var field = Host.Field(mask, MaskType.RegEx);
+            int rejections = 0;
+            field.MaskInputRejected += (s, e) => rejections++;
+            field.Type(keys);
+            Assert.Equal(text, field.Text);
+            field.Select(0, text.Length);
+            field.Type(keys);
+            Assert.Equal(text, field.Text);
+            Assert.Equal(0, rejections);
+        }
+
         [Fact]
         public void WithoutAMaskCharactersGoInAsTyped()
         {

@@ -274,7 +274,8 @@ namespace SolmeTix.MaskedEdit
         /// A backspace deletes the range before the caret, a forward delete the range at a
         /// collapsed caret; a selection is deleted as a backspace over it. The replacement is then
         /// typed character by character, with literals accepted, and each one that doesn't fit is
-        /// reported through MaskInputRejected.
+        /// reported through MaskInputRejected. On the empty template, a first key that isn't the
+        /// literal at the caret starts at the next prompt slot.
         /// </summary>
         bool OnShouldChangeCharacters(UITextField textField, NSRange range, string replacementString)
         {
@@ -299,6 +300,9 @@ namespace SolmeTix.MaskedEdit
             {
                 maskHelper.BackSpace(end - 1, start - 1);
             }
+            if (replacementString.Length > 0 && MaskedText == DisplayText && SelectionStart < DisplayText.Length &&
+                replacementString[0] != DisplayText[SelectionStart])
+                maskHelper.MoveToPrompt(SelectionStart);
             foreach (char typedChar in replacementString)
             {
                 int caretIndex = SelectionStart;
