@@ -53,6 +53,20 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal(0, rejections);
         }
 
+        [Theory]
+        [InlineData(@"\d*x", "x\b", "x", 0)]
+        [InlineData(@"\d?x", "x\b", "x", 0)]
+        [InlineData(@"\d{0,3}x", "x\b", "x", 0)]
+        [InlineData(@"\d*-\d", "-\b", "-_", 0)]
+        [InlineData(@"\d*x", "12x\b", "1x", 1)]
+        public void BackspaceBesideASlotWithMinimumZero(string mask, string keys, string text, int caret)
+        {
+            var field = Host.Field(mask, MaskType.RegEx);
+            field.Type(keys);
+            Assert.Equal(text, field.Text);
+            Assert.Equal(caret, field.Caret());
+        }
+
         [Fact]
         public void WithoutAMaskCharactersGoInAsTyped()
         {

@@ -3916,8 +3916,8 @@ namespace SolmeTix.MaskedEdit
         /// Lays out the whole wrapper from index 0 and produces the prompt template. Each element
         /// gets its span and initial MaskData. Variable RegEx elements are recorded in
         /// quantifiersCollection. A required slot with minimum 3 spans three indexes, such as 0..2,
-        /// and the next element starts at 3. Optional slots hidden by HideOptionalPrompt take no
-        /// width.
+        /// and the next element starts at 3. Optional slots hidden by HideOptionalPrompt, and slots
+        /// with minimum 0, take no width.
         /// </summary>
         private string GenerateDisplayText()
         {
@@ -3972,7 +3972,7 @@ namespace SolmeTix.MaskedEdit
                         else
                         {
                             // A prompt slot with minimum 0 is marked optional and gets no prompt
-                            // in the template.
+                            // in the template, so it takes no width.
                             property.IsOptional = true;
                         }
                     }
@@ -3995,8 +3995,8 @@ namespace SolmeTix.MaskedEdit
                     property.EndIndex = BackedEndIndex;
                     generatedText += property.MaskData;
                 }
-                int adding = maskedEdit.HideOptionalPrompt && property.IsOptional && maskedEdit.MaskType == MaskType.RegEx
-                    ? BackedEndIndex : BackedEndIndex + 1;
+                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0) &&
+                    property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
             }
@@ -4075,8 +4075,8 @@ namespace SolmeTix.MaskedEdit
                     property.StartIndex = startIndex;
                     property.EndIndex = BackedEndIndex;
                 }
-                int adding = maskedEdit.HideOptionalPrompt && property.IsOptional && maskedEdit.MaskType == MaskType.RegEx
-                    ? BackedEndIndex : BackedEndIndex + 1;
+                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0) &&
+                    property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
             }
