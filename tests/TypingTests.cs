@@ -68,6 +68,27 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Fact]
+        public void TypingJustAfterASlotWithAHoleAtItsStart()
+        {
+            var field = Host.Field(@"\d{3}-\d{3}", MaskType.RegEx);
+            field.Type("123");
+            field.Select(1, 1);
+            field.Type("\b");
+            Assert.Equal("_23-___", field.Text);
+            field.Select(3, 3);
+            field.Type("4");
+            Assert.Equal("_23-4__", field.Text);
+
+            var letters = Host.Field(@"[A-Z]{2}\d{4}", MaskType.RegEx);
+            letters.Type("AA");
+            letters.Select(1, 1);
+            letters.Type("\b");
+            letters.Select(2, 2);
+            letters.Type("A");
+            Assert.Contains(letters.Text, new[] { "_A____", "AA____" });
+        }
+
+        [Fact]
         public void WithoutAMaskCharactersGoInAsTyped()
         {
             var field = Host.Field(null);

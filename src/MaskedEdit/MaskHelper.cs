@@ -1357,7 +1357,8 @@ namespace SolmeTix.MaskedEdit
         /// full, and the caret is at most one past its end. Optional empty elements are passed over
         /// toward the element that can take typedChar. With isSkipLiteral a literal is replaced by
         /// the next prompt element, or the previous one with findPrevMask, and the caret may move
-        /// there. It returns null when the caret lies past every element.
+        /// there. It returns null when the caret lies past every element. A prompt left at the start
+        /// of an element's data counts toward its length, as MatchRegExInput counts it.
         /// </summary>
         internal MaskProperties GetMaskProperty(int caretIndex, bool isSkipLiteral, bool findPrevMask = false,
             bool isMoveCursor = true, bool isRegExRemove = false, char typedChar = '\0')
@@ -1413,7 +1414,7 @@ namespace SolmeTix.MaskedEdit
                             }
                             if (caretIndex >= element.StartIndex && element.MaximumRepetition > 1 &&
                                 (isRegExRemove ? element.MaskData.Trim(maskedEdit.PromptChar).Length <= element.MaximumRepetition :
-                                element.MaskData.Trim(maskedEdit.PromptChar).Length < element.MaximumRepetition) &&
+                                element.MaskData.TrimEnd(maskedEdit.PromptChar).Length < element.MaximumRepetition) &&
                                 (isRegExRemove ? caretIndex <= element.EndIndex : caretIndex <= element.EndIndex + 1))
                                 property = element;
                             else
@@ -1424,7 +1425,7 @@ namespace SolmeTix.MaskedEdit
                     }
                     if (caretIndex >= element.StartIndex && element.MaximumRepetition > 1 &&
                         (isRegExRemove ? element.MaskData.Trim(maskedEdit.PromptChar).Length <= element.MaximumRepetition :
-                        element.MaskData.Trim(maskedEdit.PromptChar).Length < element.MaximumRepetition) &&
+                        element.MaskData.TrimEnd(maskedEdit.PromptChar).Length < element.MaximumRepetition) &&
                         (isRegExRemove ? caretIndex <= element.EndIndex : caretIndex <= element.EndIndex + 1))
                     {
                         property = element;
