@@ -99,6 +99,29 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Fact]
+        public void APasswordCharKeepsWhatAGroupHolds()
+        {
+            var field = Host.Field(@"(ab|cd)\d", MaskType.RegEx, MaskFormat.IncludeLiteralsAndExcludePrompts);
+            field.Type("ab5");
+            field.PasswordChar = '*';
+            Assert.Equal("ab*", field.Text);
+            field.Type("\b6");
+            Assert.Equal("ab*", field.Text);
+            Assert.Equal("ab6", field.Value);
+            field.PasswordChar = char.MinValue;
+            Assert.Equal("ab6", field.Text);
+
+            var empty = Host.Field(@"(ab|cd)\d", MaskType.RegEx);
+            empty.PasswordChar = '*';
+            empty.Type("8");
+            empty.Select(3, 3);
+            empty.Type("8");
+            Assert.Equal("__*", empty.Text);
+            empty.Type("\b");
+            Assert.Equal("___", empty.Text);
+        }
+
+        [Fact]
         public void PasswordAndPromptCharMustDiffer()
         {
             var field = Host.Field("0000");

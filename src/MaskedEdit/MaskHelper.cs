@@ -2816,7 +2816,7 @@ namespace SolmeTix.MaskedEdit
                                         string tempString = innerGroup.IsLiteral == true && !property.IsAlternation ?
                                              innerGroup.MaskData.TrimEnd(new char[] { maskedEdit.PromptChar }) :
                                             (maskedEdit.PasswordChar != char.MinValue ?
-                                            GetPasswordData(innerGroup, innerGroup.MaskData.TrimEnd(new char[] { maskedEdit.PromptChar })) : innerGroup.MaskData);
+                                            GetPasswordData(innerGroup, innerGroup.MaskData) : innerGroup.MaskData);
                                         text += tempString;
                                     }
                                 }
@@ -4122,15 +4122,18 @@ namespace SolmeTix.MaskedEdit
         /// <summary>
         /// Text for switching password mode on (isPassword true) or off. With a mask, typed
         /// characters in prompt slots become PasswordChar, or stay real when switching off. Without
-        /// a mask, the text is built from OriginalPasswordValue.
+        /// a mask, the text is built from OriginalPasswordValue. A group adds the slots of its
+        /// active alternative, which hold its typed data.
         /// </summary>
-        private string GenerateTextForPassword(bool isPassword)
+        private string GenerateTextForPassword(bool isPassword, IEnumerable<MaskProperties> elements = null)
         {
             string text = string.Empty;
             if (!string.IsNullOrEmpty(maskedEdit.Mask))
             {
-                foreach (MaskProperties property in maskedEdit.MaskWrapper)
+                foreach (MaskProperties property in elements ?? maskedEdit.MaskWrapper)
                 {
+                    if (property.GroupCollection.Count > 0 && !property.IsOptional)
+                        text += GenerateTextForPassword(isPassword, property.GroupCollection[property.CurrentGroupMaskIndex].GroupCollection);
                     if (property.IsPromptChar == true && isPassword)
                     {
                         for (int maskIndex = 0; maskIndex < property.MaskData.Length; maskIndex++)
@@ -4184,8 +4187,9 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
-        /// Value text with literals and typed characters but no prompts, read from MaskData, so in
-        /// password mode it holds real characters. Without a mask it returns OriginalPasswordValue.
+        /// Value text with literals and typed characters but no prompts, read from MaskData and a
+        /// group's active alternative, so in password mode it holds real characters. Without a mask
+        /// it returns OriginalPasswordValue.
         /// </summary>
         private string GetValueString()
         {
@@ -4201,6 +4205,11 @@ namespace SolmeTix.MaskedEdit
                     else if (property.IsPromptChar == true)
                     {
                         formattedValue += property.MaskData.Replace(maskedEdit.PromptChar.ToString(), string.Empty);
+                    }
+                    else if (property.GroupCollection.Count > 0 && !property.IsOptional)
+                    {
+                        formattedValue += GenerateTextForPassword(false, property.GroupCollection[property.CurrentGroupMaskIndex].GroupCollection)
+                            .Replace(maskedEdit.PromptChar.ToString(), string.Empty);
                     }
                 }
             }
