@@ -147,6 +147,15 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Fact]
+        public void PasswordDelayWithoutAPasswordCharStillMovesTheCaret()
+        {
+            var field = Host.Field(@"\d{3}-\d{2}", MaskType.RegEx);
+            field.EnablePasswordDelay = true;
+            field.Type("1234");
+            Assert.Equal("123-4_", field.Text);
+        }
+
+        [Fact]
         public void CopyAndCutUseCutCopyMaskFormat()
         {
             var field = Host.Field("(000) 000-0000");
