@@ -1852,7 +1852,7 @@ namespace SolmeTix.MaskedEdit
             if (isMatched)
             {
                 int index = UpdateMatchedMaskData(updatedProperties, isAnyCharMatched);
-                if (!(maskedEdit.EnablePasswordDelay && maskedEdit.PasswordChar != char.MinValue) && index < maskedEdit.MaskedText.Length)
+                if (!maskedEdit.UsesPasswordDelay && index < maskedEdit.MaskedText.Length)
                     maskedEdit.SetSelection(index + 1);
                 maskedEdit.IsRendered = false;
                 return isMatched;
@@ -2964,7 +2964,7 @@ namespace SolmeTix.MaskedEdit
                 if (maskedEdit.EnablePasswordDelay)
                     maskedEdit.CharPosition = caretIndex;
                 maskedEdit.MaskedText = text;
-                if (!(maskedEdit.EnablePasswordDelay && maskedEdit.PasswordChar != char.MinValue))
+                if (!maskedEdit.UsesPasswordDelay)
                     maskedEdit.SetSelection(caretIndex + 1);
                 return true;
             }

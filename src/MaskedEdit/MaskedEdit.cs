@@ -159,6 +159,12 @@ namespace SolmeTix.MaskedEdit
         public bool EnablePasswordDelay { get; set; }
 
         /// <summary>
+        /// True when each typed character goes through the password delay path, which places the
+        /// caret itself: only with a PasswordChar set.
+        /// </summary>
+        internal bool UsesPasswordDelay => EnablePasswordDelay && PasswordChar != char.MinValue;
+
+        /// <summary>
         /// The text in ValueMaskFormat. Setting it rebuilds the text from it.
         /// </summary>
         public string Value
@@ -308,7 +314,7 @@ namespace SolmeTix.MaskedEdit
                 int caretIndex = SelectionStart;
                 if (!maskHelper.MatchWithMask(typedChar, true))
                     MaskInputRejected?.Invoke(this, GetRejection(caretIndex));
-                else if (EnablePasswordDelay && PasswordChar != char.MinValue)
+                else if (UsesPasswordDelay)
                     ShowTypedChar(typedChar);
             }
             maskHelper.SetValueFromText();
