@@ -40,7 +40,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\(\d{3}\) \d{3}", "555123", "(555) 123")]
         [InlineData(@"\(\d{3}\) \d{3}", "(555) 123", "(555) 123")]
         [InlineData(@"\+\d{2}", "49", "+49")]
-        public void TheFirstKeySkipsALeadingLiteral(string mask, string keys, string text)
+        public void TheFirstKeyOrValueSkipsALeadingLiteral(string mask, string keys, string text)
         {
             var field = Host.Field(mask, MaskType.RegEx);
             int rejections = 0;
@@ -51,6 +51,10 @@ namespace SolmeTix.MaskedEdit.Tests
             field.Type(keys);
             Assert.Equal(text, field.Text);
             Assert.Equal(0, rejections);
+
+            var attached = new MaskedEdit();
+            Host.Attach(attached, new MaskedEditorFrame { Text = keys, Mask = mask, MaskType = MaskType.RegEx });
+            Assert.Equal(text, attached.Text);
         }
 
         [Theory]

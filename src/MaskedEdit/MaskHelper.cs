@@ -857,6 +857,18 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
+        /// On the empty template, a first character that isn't the literal at the caret starts at
+        /// the next prompt slot.
+        /// </summary>
+        internal void SkipLiteralOnTemplate(char firstChar)
+        {
+            int caret = maskedEdit.SelectionStart;
+            if (maskedEdit.MaskedText == maskedEdit.DisplayText && caret < maskedEdit.DisplayText.Length &&
+                firstChar != maskedEdit.DisplayText[caret])
+                MoveToPrompt(caret);
+        }
+
+        /// <summary>
         /// isRemove true shows only typed content: trailing prompts are trimmed per element, and
         /// trailing white space is trimmed. isRemove false restores the full masked text and keeps
         /// the caret. Either way, text equal to the empty display template is treated as no input.
@@ -1298,7 +1310,8 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// Rebuilds the text by replaying Value one character at a time. Literals are accepted, so
-        /// formatted values such as "12/34" fit. Characters that do not match are dropped.
+        /// formatted values such as "12/34" fit, and a leading literal is skipped as for a typed
+        /// first key. Characters that do not match are dropped.
         /// </summary>
         internal void SetTextFromValue()
         {
@@ -1313,6 +1326,8 @@ namespace SolmeTix.MaskedEdit
             for (int i = 0; i < value.Length; i++)
             {
                 maskedEdit.SetSelection(selection);
+                if (i == 0)
+                    SkipLiteralOnTemplate(value[0]);
                 MatchWithMask(value[i], true);
                 selection = maskedEdit.SelectionStart;
             }

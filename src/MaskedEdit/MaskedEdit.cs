@@ -306,9 +306,8 @@ namespace SolmeTix.MaskedEdit
             {
                 maskHelper.BackSpace(end - 1, start - 1);
             }
-            if (replacementString.Length > 0 && MaskedText == DisplayText && SelectionStart < DisplayText.Length &&
-                replacementString[0] != DisplayText[SelectionStart])
-                maskHelper.MoveToPrompt(SelectionStart);
+            if (replacementString.Length > 0)
+                maskHelper.SkipLiteralOnTemplate(replacementString[0]);
             foreach (char typedChar in replacementString)
             {
                 int caretIndex = SelectionStart;
