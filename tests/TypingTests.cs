@@ -136,14 +136,17 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Theory]
-        [InlineData(MaskFormat.ExcludePromptAndLiterals, "555")]
-        [InlineData(MaskFormat.IncludeLiteralsAndPrompts, "(555) ___-____")]
-        [InlineData(MaskFormat.IncludeLiteralsAndExcludePrompts, "(555) -")]
-        [InlineData(MaskFormat.ExcludeLiteralsAndIncludePrompts, "555_______")]
-        public void TheValueFollowsValueMaskFormat(MaskFormat format, string value)
+        [InlineData(MaskFormat.ExcludePromptAndLiterals, "5551")]
+        [InlineData(MaskFormat.IncludeLiteralsAndPrompts, "(555) 1__-____")]
+        [InlineData(MaskFormat.IncludeLiteralsAndExcludePrompts, "(555) 1-")]
+        [InlineData(MaskFormat.ExcludeLiteralsAndIncludePrompts, "5551______")]
+        [InlineData(MaskFormat.ExcludePromptAndLiterals, "5551", @"\(\d{3}\) \d{3}", MaskType.RegEx)]
+        [InlineData(MaskFormat.ExcludeLiteralsAndIncludePrompts, "5551__", @"\(\d{3}\) \d{3}", MaskType.RegEx)]
+        public void TheValueFollowsValueMaskFormat(MaskFormat format, string value, string mask = "(000) 000-0000",
+            MaskType maskType = MaskType.None)
         {
-            var field = Host.Field("(000) 000-0000", MaskType.None, format);
-            field.Type("555");
+            var field = Host.Field(mask, maskType, format);
+            field.Type("5551");
             Assert.Equal(value, field.Value);
         }
 

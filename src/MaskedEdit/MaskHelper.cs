@@ -1698,15 +1698,18 @@ namespace SolmeTix.MaskedEdit
         #endregion
         #region 'Internal Methods'
 
+        /// <summary>
+        /// A literal is looked for as the template shows it, without its escaping backslash.
+        /// </summary>
         private string RemoveLiteralCharacters(string typedString)
         {
             foreach (MaskProperties property in maskedEdit.MaskWrapper)
             {
                 if (property.IsLiteral == true)
                 {
-                    if (property.RegularExpression != null && typedString.Contains(property.RegularExpression.ToString(),
-                        StringComparison.OrdinalIgnoreCase))
-                        typedString = typedString.Replace(property.RegularExpression.ToString(), string.Empty, StringComparison.OrdinalIgnoreCase);
+                    string literal = property.RegularExpression?.TrimStart(new char[] { '\\' });
+                    if (!string.IsNullOrEmpty(literal) && typedString.Contains(literal, StringComparison.OrdinalIgnoreCase))
+                        typedString = typedString.Replace(literal, string.Empty, StringComparison.OrdinalIgnoreCase);
                 }
             }
             return typedString;
