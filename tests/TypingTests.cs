@@ -71,6 +71,18 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal(caret, field.Caret());
         }
 
+        [Theory]
+        [InlineData(@"x\d*", "x", 0, "x")]
+        [InlineData(@"\d*x\d*y", "1x", 1, "1xy")]
+        public void ForwardDeleteBeforeAnEmptySlotWithMinimumZero(string mask, string keys, int caret, string text)
+        {
+            var field = Host.Field(mask, MaskType.RegEx);
+            field.Type(keys);
+            field.Select(caret, caret);
+            field.DeleteForward();
+            Assert.Equal(text, field.Text);
+        }
+
         [Fact]
         public void TypingJustAfterASlotWithAHoleAtItsStart()
         {

@@ -605,6 +605,8 @@ namespace SolmeTix.MaskedEdit
             string data = property.MaskData;
             string generatedMaskValue = maskedEdit.MaskedText.Remove(property.StartIndex, property.MaskData.Length);
             int charIndex = caretIndex - property.StartIndex;
+            // An empty slot with minimum 0 has nothing to delete, as in RegExBackspace.
+            if (data.Length <= charIndex) return -1;
             // Deleting within a slot shifts later characters left. The loop below then puts a
             // prompt back at the deleted spot when it is below MinimumRepetition. For example,
             // minimum 3 with "123" and delete at 1 gives "1_3".
