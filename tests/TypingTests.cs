@@ -29,9 +29,16 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d{2,}", "1234", "1234")]
         [InlineData(@"a?\d", "a1", "a1")]
         [InlineData(@"\d*x", "12x", "12x")]
-        public void TypingIntoARegExMask(string mask, string keys, string text)
+        [InlineData(@"(ab|cd)?\d", "5", "5")]
+        [InlineData(@"(ab|cd)?\d", "cd5", "cd5")]
+        [InlineData(@"(ab|cd)?\d", "cd5", "cd5", true)]
+        [InlineData(@"\d(ab|cd)?\d", "1cd5", "1cd5")]
+        [InlineData(@"(ab)?\d", "a1", "a1")]
+        [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
+        public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);
+            field.HideOptionalPrompt = hideOptionalPrompt;
             field.Type(keys);
             Assert.Equal(text, field.Text);
         }

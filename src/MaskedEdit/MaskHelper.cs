@@ -2350,7 +2350,10 @@ namespace SolmeTix.MaskedEdit
                         canRetrieveInnerElement = false;
                         MaskProperties innerProperty = GetMaskProperty(caretIndex, true, false);
                         canRetrieveInnerElement = true;
-                        if (!innerProperty.IsOptional || (innerProperty.IsOptional && text.Contains(property.MaskData)))
+                        // An alternation group holds a prompt for each untyped literal, and the
+                        // typed literal takes its place.
+                        if (!innerProperty.IsOptional || (innerProperty.IsOptional && text.Contains(property.MaskData)) ||
+                            innerProperty.IsAlternation && caretIndex < text.Length && text[caretIndex] == maskedEdit.PromptChar)
                             text = text.Remove(caretIndex, 1);
                         maskedEdit.MaskedText = text.Insert(caretIndex, typedChar.ToString());
                     }
@@ -3755,7 +3758,9 @@ namespace SolmeTix.MaskedEdit
                 MaskProperties currentProperty = GetInnerMaskProperty(property, caretIndex, groupIndex, true);
                 if (currentProperty != null)
                 {
-                    int currentIndex = RetrieveMaskLength(property.GroupCollection[currentGroupIndex]).Length;
+                    // An optional group with nothing typed shows nothing, so none of the text is its own.
+                    int currentIndex = property.IsOptional && inputEnteredLength.Trim(maskedEdit.PromptChar).Length == 0 ? 0
+                        : RetrieveMaskLength(property.GroupCollection[currentGroupIndex]).Length;
                     int totalLength = RetrieveMaskLength(property.GroupCollection[groupIndex]).Length;
                     if (string.IsNullOrEmpty(currentGroupData))
                     {
@@ -3937,8 +3942,8 @@ namespace SolmeTix.MaskedEdit
         /// Lays out the whole wrapper from index 0 and produces the prompt template. Each element
         /// gets its span and initial MaskData. Variable RegEx elements are recorded in
         /// quantifiersCollection. A required slot with minimum 3 spans three indexes, such as 0..2,
-        /// and the next element starts at 3. Optional slots hidden by HideOptionalPrompt, and slots
-        /// with minimum 0, take no width.
+        /// and the next element starts at 3. Optional slots hidden by HideOptionalPrompt, slots with
+        /// minimum 0, and optional alternation groups take no width.
         /// </summary>
         private string GenerateDisplayText()
         {
@@ -3966,7 +3971,7 @@ namespace SolmeTix.MaskedEdit
                             }
                             else
                             {
-                                FindEndIndex(property.GroupCollection, startIndex, ref propIndex);
+                                FindEndIndex(property.GroupCollection, startIndex, ref propIndex, property.IsAlternation);
                                 property.StartIndex = startIndex;
                                 // An optional group keeps the previous end index as its own, so it
                                 // has no visible width until data is typed.
@@ -4016,7 +4021,7 @@ namespace SolmeTix.MaskedEdit
                     property.EndIndex = BackedEndIndex;
                     generatedText += property.MaskData;
                 }
-                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0) &&
+                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
                     property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
@@ -4051,7 +4056,7 @@ namespace SolmeTix.MaskedEdit
                             }
                             else
                             {
-                                FindEndIndex(property.GroupCollection, startIndex, ref propIndex);
+                                FindEndIndex(property.GroupCollection, startIndex, ref propIndex, property.IsAlternation);
                                 property.StartIndex = startIndex;
                                 property.EndIndex = BackedEndIndex;
                                 property.CurrentGroupMaskIndex = propIndex;
@@ -4096,7 +4101,7 @@ namespace SolmeTix.MaskedEdit
                     property.StartIndex = startIndex;
                     property.EndIndex = BackedEndIndex;
                 }
-                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0) &&
+                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
                     property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
