@@ -32,6 +32,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(ab|cd)?\d", "5", "5")]
         [InlineData(@"(ab|cd)?\d", "cd5", "cd5")]
         [InlineData(@"(ab|cd)?\d", "cd5", "cd5", true)]
+        [InlineData(@"(ab|cd)?\d", "ab5\b\b\bcd5", "cd5")]
         [InlineData(@"\d(ab|cd)?\d", "1cd5", "1cd5")]
         [InlineData(@"(ab)?\d", "a1", "a1")]
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]

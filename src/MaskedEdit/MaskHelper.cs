@@ -2279,6 +2279,8 @@ namespace SolmeTix.MaskedEdit
             int difference = property.StartIndex - property.EndIndex;
             property.EndIndex += difference;
             UpdateAdjacentMaskPeoprtyIndex(difference - 1, maskedEdit.MaskWrapper.IndexOf(property) + 1);
+            if (property.IsAlternation)
+                ResetGroupMask(property.GroupCollection[property.CurrentGroupMaskIndex]);
             maskedEdit.MaskedText = originalText;
         }
 
