@@ -34,6 +34,8 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(ab|cd)?\d", "cd5", "cd5", true)]
         [InlineData(@"(ab|cd)?\d", "ab5\b\b\bcd5", "cd5")]
         [InlineData(@"\d(ab|cd)?\d", "1cd5", "1cd5")]
+        [InlineData(@"\d?\d?-\d", "1", "1-_")]
+        [InlineData(@"\d?\d?-\d", "12-3", "12-3", true)]
         [InlineData(@"(ab)?\d", "a1", "a1")]
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)

@@ -860,13 +860,14 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// On the empty template, a first character that isn't the literal at the caret starts at
-        /// the next prompt slot.
+        /// the next prompt slot, unless an empty optional slot before that literal can take it.
         /// </summary>
         internal void SkipLiteralOnTemplate(char firstChar)
         {
             int caret = maskedEdit.SelectionStart;
             if (maskedEdit.MaskedText == maskedEdit.DisplayText && caret < maskedEdit.DisplayText.Length &&
-                firstChar != maskedEdit.DisplayText[caret])
+                firstChar != maskedEdit.DisplayText[caret] && !maskedEdit.MaskWrapper.Any(slot => slot.IsOptional &&
+                slot.IsPromptChar == true && slot.StartIndex == caret && IsMatch(firstChar.ToString(), slot.RegularExpression)))
                 MoveToPrompt(caret);
         }
 
