@@ -138,6 +138,15 @@ namespace SolmeTix.MaskedEdit.Tests
             var rejection = Assert.Single(rejected);
             Assert.Equal(MaskedTextResultHint.DigitExpected, rejection.RejectionHint);
             Assert.Equal(6, rejection.Position);
+
+            var group = Host.Field(@"(ab|cd)\d", MaskType.RegEx);
+            group.MaskInputRejected += (s, e) => rejected.Add(e);
+            group.Type("ab5");
+            group.Select(2, 2);
+            group.Type("\bc");
+            Assert.Equal("a_5", group.Text);
+            Assert.Equal("a5", group.Value);
+            Assert.Equal(2, rejected.Count);
         }
 
         [Theory]

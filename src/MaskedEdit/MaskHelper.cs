@@ -3747,6 +3747,7 @@ namespace SolmeTix.MaskedEdit
             bool match = false;
             int oldSelection = maskedEdit.SelectionStart;
             var oldText = maskedEdit.PreviousText;
+            string originalText = maskedEdit.MaskedText;
             isGroupRender = true;
             MaskProperties innerProperty = FindInnerGroup(property.GroupCollection[property.CurrentGroupMaskIndex], caretIndex);
             if (innerProperty != null)
@@ -3821,6 +3822,7 @@ namespace SolmeTix.MaskedEdit
             if (match)
                 return false;
             property.CurrentGroupMaskIndex = originalGroupIndex;
+            maskedEdit.MaskedText = originalText;
             maskedEdit.SetSelection(oldSelection);
             maskedEdit.PreviousText = oldText;
             return HasPrevElementGroup(caretIndex) && FindExactMatch(caretIndex, typedChar,
