@@ -4026,12 +4026,21 @@ namespace SolmeTix.MaskedEdit
                     property.EndIndex = BackedEndIndex;
                     generatedText += property.MaskData;
                 }
-                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
-                    property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
+                int adding = TakesNoWidth(property) ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
             }
             return generatedText;
+        }
+
+        /// <summary>
+        /// An optional RegEx element that the layout gives no index of its own: any with
+        /// HideOptionalPrompt, otherwise a slot with minimum 0 or an alternation group.
+        /// </summary>
+        private bool TakesNoWidth(MaskProperties property)
+        {
+            return (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
+                property.IsOptional && maskedEdit.MaskType == MaskType.RegEx;
         }
 
         /// <summary>
@@ -4106,8 +4115,7 @@ namespace SolmeTix.MaskedEdit
                     property.StartIndex = startIndex;
                     property.EndIndex = BackedEndIndex;
                 }
-                int adding = (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
-                    property.IsOptional && maskedEdit.MaskType == MaskType.RegEx ? BackedEndIndex : BackedEndIndex + 1;
+                int adding = TakesNoWidth(property) ? BackedEndIndex : BackedEndIndex + 1;
                 BackedEndIndex = adding;
                 startIndex = adding;
             }
