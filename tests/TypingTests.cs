@@ -38,6 +38,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d?\d?-\d", "12-3", "12-3", true)]
         [InlineData(@"(ab)?\d", "a1", "a1")]
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
+        [InlineData(@"x(ab)?\d", "xab1", "xab1", true)]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

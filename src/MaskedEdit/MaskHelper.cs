@@ -3762,8 +3762,11 @@ namespace SolmeTix.MaskedEdit
                 MaskProperties currentProperty = GetInnerMaskProperty(property, caretIndex, groupIndex, true);
                 if (currentProperty != null)
                 {
-                    // An optional group with nothing typed shows nothing, so none of the text is its own.
-                    int currentIndex = property.IsOptional && inputEnteredLength.Trim(maskedEdit.PromptChar).Length == 0 ? 0
+                    // An optional group with nothing typed shows nothing, nor does one whose end
+                    // touches the next element's start, so none of the text is its own.
+                    int next = maskedEdit.MaskWrapper.IndexOf(property) + 1;
+                    int currentIndex = property.IsOptional && (inputEnteredLength.Trim(maskedEdit.PromptChar).Length == 0 ||
+                        next > 0 && next < maskedEdit.MaskWrapper.Count && property.EndIndex == maskedEdit.MaskWrapper[next].StartIndex) ? 0
                         : RetrieveMaskLength(property.GroupCollection[currentGroupIndex]).Length;
                     int totalLength = RetrieveMaskLength(property.GroupCollection[groupIndex]).Length;
                     if (string.IsNullOrEmpty(currentGroupData))
