@@ -39,6 +39,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(ab)?\d", "a1", "a1")]
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
         [InlineData(@"x(ab)?\d", "xab1", "xab1", true)]
+        [InlineData(@"(\+\d{2} )?\d{3}", "+49 123", "+49 123")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

@@ -1662,7 +1662,8 @@ namespace SolmeTix.MaskedEdit
         /// Matches from the end of dataToMatch backwards. The longest suffix made of matching
         /// characters stays in the element. Characters before it go back to remainingData for
         /// earlier elements. For example, with the pattern \d and data "a12", "12" stays and "a" is
-        /// returned. The whole match fails if that suffix is below the element's minimum.
+        /// returned. The whole match fails if that suffix is below the element's minimum. A literal
+        /// matches its own character as the template shows it, without its escaping backslash.
         /// </summary>
         private static bool MatchContent(MaskProperties property, ref string dataToMatch, ref string remainingData)
         {
@@ -1671,7 +1672,8 @@ namespace SolmeTix.MaskedEdit
             dataToMatch = ReverseData(dataToMatch);
             foreach (char c in dataToMatch)
             {
-                if (IsMatch(c.ToString(), property.RegularExpression))
+                if (property.IsLiteral == true ? c.ToString() == property.RegularExpression.TrimStart('\\') :
+                    IsMatch(c.ToString(), property.RegularExpression))
                 {
                     isMatched = true;
                 }
