@@ -40,6 +40,8 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
         [InlineData(@"x(ab)?\d", "xab1", "xab1", true)]
         [InlineData(@"(\+\d{2} )?\d{3}", "+49 123", "+49 123")]
+        [InlineData(@"(\d{2}-)?\d{3}", "1234", "123", true)]
+        [InlineData(@"(\d{2}-)?\d{3}", "12-345", "12-345", true)]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

@@ -2438,6 +2438,9 @@ namespace SolmeTix.MaskedEdit
             {
                 Dictionary<MaskProperties, string> passedGroupProperty = new Dictionary<MaskProperties, string>();
                 isMatched = BackTrackGrouping(groupProperty, ref remainingData, passedGroupProperty, caretIndex, typedChar);
+                // Data moved back into the group from a later element must fill the group's slots.
+                if (maskIndex < unchangedEndIndex && passedGroupProperty.Any(passed => passed.Value.Length < passed.Key.MinimumRepetition))
+                    isMatched = false;
                 if (isMatched && string.IsNullOrEmpty(remainingData))
                 {
                     foreach (MaskProperties keyProperty in passedGroupProperty.Keys)
