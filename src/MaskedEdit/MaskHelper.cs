@@ -860,14 +860,16 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// On the empty template, a first character that isn't the literal at the caret starts at
-        /// the next prompt slot, unless an empty optional slot before that literal can take it.
+        /// the next prompt slot, unless an empty optional slot or group before that literal can
+        /// take it; a group takes it if the first element of one of its alternatives does.
         /// </summary>
         internal void SkipLiteralOnTemplate(char firstChar)
         {
             int caret = maskedEdit.SelectionStart;
             if (maskedEdit.MaskedText == maskedEdit.DisplayText && caret < maskedEdit.DisplayText.Length &&
-                firstChar != maskedEdit.DisplayText[caret] && !maskedEdit.MaskWrapper.Any(slot => slot.IsOptional &&
-                slot.IsPromptChar == true && slot.StartIndex == caret && IsMatch(firstChar.ToString(), slot.RegularExpression)))
+                firstChar != maskedEdit.DisplayText[caret] && !maskedEdit.MaskWrapper.Any(slot => slot.IsOptional && slot.StartIndex == caret &&
+                (slot.IsPromptChar == true ? new[] { slot } : slot.GroupCollection.Select(alternative => alternative.GroupCollection[0]))
+                .Any(first => IsMatch(firstChar.ToString(), first.RegularExpression))))
                 MoveToPrompt(caret);
         }
 
