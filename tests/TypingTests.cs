@@ -152,6 +152,12 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal("a_5", group.Text);
             Assert.Equal("a5", group.Value);
             Assert.Equal(2, rejected.Count);
+
+            var optional = Host.Field(@"\d(\d\d|[a-z])?x", MaskType.RegEx);
+            optional.MaskInputRejected += (s, e) => rejected.Add(e);
+            optional.Type("1234");
+            Assert.Equal("123x", optional.Text);
+            Assert.Equal(3, rejected.Count);
         }
 
         [Theory]

@@ -1303,7 +1303,7 @@ namespace SolmeTix.MaskedEdit
                 canRetrieveInnerElement = false;
                 MaskProperties tempProperty = GetMaskProperty(caretIndex, true, false);
                 canRetrieveInnerElement = true;
-                return UpdateGrouping(tempProperty, caretIndex, typedChar);
+                return tempProperty != null && UpdateGrouping(tempProperty, caretIndex, typedChar);
             }
             else if (!isMatched && quantifiersCollection.Count > 0 && CanUpdateQunatifier(caretIndex) && !property.IsGrouping)
             {
@@ -1733,6 +1733,7 @@ namespace SolmeTix.MaskedEdit
                 canRetrieveInnerElement = false;
                 property = GetMaskProperty(caretIndex, true);
                 canRetrieveInnerElement = true;
+                if (property == null) return false;
             }
             int maskIndex = maskedEdit.MaskWrapper.IndexOf(property);
             if (caretIndex == property.StartIndex && maskIndex > 0)
