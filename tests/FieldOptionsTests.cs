@@ -119,6 +119,18 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal("__*", empty.Text);
             empty.Type("\b");
             Assert.Equal("___", empty.Text);
+
+            var optional = Host.Field(@"(ab|cd)?\d", MaskType.RegEx, MaskFormat.IncludeLiteralsAndExcludePrompts);
+            optional.PasswordChar = '*';
+            optional.Type("cd5");
+            Assert.Equal("cd5", optional.Value);
+            optional.PasswordChar = char.MinValue;
+            Assert.Equal("cd5", optional.Text);
+
+            var untyped = Host.Field(@"(ab|cd)?\d", MaskType.RegEx, MaskFormat.ExcludeLiteralsAndIncludePrompts);
+            untyped.PasswordChar = '*';
+            untyped.Type("5");
+            Assert.Equal("5", untyped.Value);
         }
 
         [Fact]

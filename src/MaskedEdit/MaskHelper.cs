@@ -4171,8 +4171,8 @@ namespace SolmeTix.MaskedEdit
         /// <summary>
         /// Text for switching password mode on (isPassword true) or off. With a mask, typed
         /// characters in prompt slots become PasswordChar, or stay real when switching off. Without
-        /// a mask, the text is built from OriginalPasswordValue. A group adds the slots of its
-        /// active alternative, which hold its typed data.
+        /// a mask, the text is built from OriginalPasswordValue. A group that AddsGroupSlots adds
+        /// the slots of its active alternative, which hold its typed data.
         /// </summary>
         private string GenerateTextForPassword(bool isPassword, IEnumerable<MaskProperties> elements = null)
         {
@@ -4181,7 +4181,7 @@ namespace SolmeTix.MaskedEdit
             {
                 foreach (MaskProperties property in elements ?? maskedEdit.MaskWrapper)
                 {
-                    if (property.GroupCollection.Count > 0 && !property.IsOptional)
+                    if (AddsGroupSlots(property))
                         text += GenerateTextForPassword(isPassword, property.GroupCollection[property.CurrentGroupMaskIndex].GroupCollection);
                     if (property.IsPromptChar == true && isPassword)
                     {
@@ -4210,6 +4210,16 @@ namespace SolmeTix.MaskedEdit
                 }
             }
             return text;
+        }
+
+        /// <summary>
+        /// A required group, or an optional alternation group with typed data. An optional group
+        /// without alternation holds its literals untyped, so it adds nothing.
+        /// </summary>
+        private bool AddsGroupSlots(MaskProperties property)
+        {
+            return property.GroupCollection.Count > 0 && (!property.IsOptional || property.IsAlternation &&
+                GetDataFromCurrentMask(property.GroupCollection[property.CurrentGroupMaskIndex]).Length > 0);
         }
 
         /// <summary>
@@ -4255,7 +4265,7 @@ namespace SolmeTix.MaskedEdit
                     {
                         formattedValue += property.MaskData.Replace(maskedEdit.PromptChar.ToString(), string.Empty);
                     }
-                    else if (property.GroupCollection.Count > 0 && !property.IsOptional)
+                    else if (AddsGroupSlots(property))
                     {
                         formattedValue += GenerateTextForPassword(false, property.GroupCollection[property.CurrentGroupMaskIndex].GroupCollection)
                             .Replace(maskedEdit.PromptChar.ToString(), string.Empty);
