@@ -78,6 +78,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d{0,3}x", "x\b", "x", 0)]
         [InlineData(@"\d*-\d", "-\b", "-_", 0)]
         [InlineData(@"\d*x", "12x\b", "1x", 1)]
+        [InlineData(@"\d?\d?-\d", "1\b", "-_", 0)]
         public void BackspaceBesideASlotWithMinimumZero(string mask, string keys, string text, int caret)
         {
             var field = Host.Field(mask, MaskType.RegEx);

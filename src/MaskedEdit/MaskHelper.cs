@@ -494,11 +494,13 @@ namespace SolmeTix.MaskedEdit
             string deletedMask = data.Remove(charIndex, 1);
             // Required slots, or any slot when optional prompts are shown, are refilled with
             // prompts up to MinimumRepetition. Their width then never drops below the minimum; for
-            // example, minimum 3 with data "12_" gives "1__" after deleting '2'.
+            // example, minimum 3 with data "12_" gives "1__" after deleting '2'. An emptied slot
+            // with minimum 0 keeps one prompt only inside a group; elsewhere the layout gives it no
+            // width.
             if (!(maskedEdit.HideOptionalPrompt && maskedEdit.MaskType == MaskType.RegEx && property.IsOptional))
             {
                 while (deletedMask.Length < property.MinimumRepetition) deletedMask = deletedMask.Insert(charIndex, maskedEdit.PromptChar.ToString());
-                if (!deletedMask.EndsWith(maskedEdit.PromptChar.ToString()) && deletedMask.Length == 0)
+                if (!deletedMask.EndsWith(maskedEdit.PromptChar.ToString()) && deletedMask.Length == 0 && property.IsGrouping)
                     deletedMask += maskedEdit.PromptChar;
             }
             // Only when the text without trailing prompts is longer than the sum of all minimums,
