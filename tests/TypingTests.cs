@@ -36,7 +36,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d(ab|cd)?\d", "1cd5", "1cd5")]
         [InlineData(@"\d?\d?-\d", "1", "1-_")]
         [InlineData(@"\d?\d?-\d", "12-3", "12-3", true)]
-        [InlineData(@"(ab)?\d", "a1", "a1")]
+        [InlineData(@"(ab)?\d", "a1", "ab_")]
         [InlineData(@"\d{3}(-\d{2})?", "123-45", "123-45")]
         [InlineData(@"x(ab)?\d", "xab1", "xab1", true)]
         [InlineData(@"(\+\d{2} )?\d{3}", "+49 123", "+49 123")]
@@ -55,6 +55,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\(\d{3}\) \d{3}", "555123", "(555) 123")]
         [InlineData(@"\(\d{3}\) \d{3}", "(555) 123", "(555) 123")]
         [InlineData(@"\+\d{2}", "49", "+49")]
+        [InlineData(@"(\+\d{2} )?\d{3}", "123", "123")]
         public void TheFirstKeyOrValueSkipsALeadingLiteral(string mask, string keys, string text)
         {
             var field = Host.Field(mask, MaskType.RegEx);

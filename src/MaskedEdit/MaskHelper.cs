@@ -3961,7 +3961,7 @@ namespace SolmeTix.MaskedEdit
         /// gets its span and initial MaskData. Variable RegEx elements are recorded in
         /// quantifiersCollection. A required slot with minimum 3 spans three indexes, such as 0..2,
         /// and the next element starts at 3. Optional slots hidden by HideOptionalPrompt, slots with
-        /// minimum 0, and optional alternation groups take no width.
+        /// minimum 0, and optional groups take no width.
         /// </summary>
         private string GenerateDisplayText()
         {
@@ -4048,11 +4048,11 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// An optional RegEx element that the layout gives no index of its own: any with
-        /// HideOptionalPrompt, otherwise a slot with minimum 0 or an alternation group.
+        /// HideOptionalPrompt, otherwise a slot with minimum 0 or a group.
         /// </summary>
         private bool TakesNoWidth(MaskProperties property)
         {
-            return (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsAlternation) &&
+            return (maskedEdit.HideOptionalPrompt || property.IsPromptChar == true && property.MinimumRepetition == 0 || property.IsGrouping) &&
                 property.IsOptional && maskedEdit.MaskType == MaskType.RegEx;
         }
 
