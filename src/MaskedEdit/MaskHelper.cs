@@ -1290,6 +1290,28 @@ namespace SolmeTix.MaskedEdit
                             return false;
                         }
                     }
+                    else if (!property.IsAlternation && caretIndex < maskedEdit.MaskedText.Length &&
+                        maskedEdit.MaskedText[caretIndex].ToString() == property.RegularExpression.TrimStart('\\'))
+                    {
+                        // A literal that a group shows redirects the character to the slot before
+                        // it if that slot is not full, or else passes it on to the next position,
+                        // as a literal outside a group does.
+                        ObservableCollection<MaskProperties> slots = maskedEdit.MaskWrapper.Where(element => element.GroupCollection.Count > 0)
+                            .Select(group => group.GroupCollection[group.CurrentGroupMaskIndex].GroupCollection).FirstOrDefault(alternative => alternative.Contains(property));
+                        int slotIndex = slots != null ? slots.IndexOf(property) - 1 : -1;
+                        if (slotIndex >= 0 && slots[slotIndex].MaskData.Length < slots[slotIndex].MaximumRepetition)
+                        {
+                            property = slots[slotIndex];
+                            property.IsGrouping = true;
+                        }
+                        else
+                        {
+                            maskedEdit.SetSelection(caretIndex + 1);
+                            if (MatchWithMask(typedChar, matchLiteral, isKeyPress)) return true;
+                            maskedEdit.SetSelection(caretIndex);
+                            return false;
+                        }
+                    }
                 }
             }
             // A caret before the chosen element, such as one sitting on a skipped literal, is
@@ -2990,10 +3012,15 @@ namespace SolmeTix.MaskedEdit
                 property.MaskData = toUpdate;
                 if (property.IsGrouping)
                 {
+                    MaskProperties slot = property;
                     canRetrieveInnerElement = false;
                     property = GetMaskProperty(caretIndex, true, false);
                     canRetrieveInnerElement = true;
                     property.EndIndex += diff;
+                    // Later slots of the group move with the slot's growth.
+                    MaskProperties alternative = property.GroupCollection[property.CurrentGroupMaskIndex];
+                    if (alternative.GroupCollection.Contains(slot))
+                        UpdateIndexForInnerGroup(alternative, alternative.GroupCollection.IndexOf(slot) + 1, diff);
                 }
                 int index = maskedEdit.MaskWrapper.IndexOf(property);
                 UpdateAdjacentMaskPeoprtyIndex(diff, index + 1);
