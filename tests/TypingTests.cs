@@ -43,6 +43,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(\+\d{2} )?\d{3}", "+49123", "+49 123")]
         [InlineData(@"(\d{2}\.\d{2})?", "1234", "12.34")]
         [InlineData(@"(\d{2,3}-\d)?", "1234", "123-4")]
+        [InlineData(@"(\d{2}-\d{2})?x", "12-34x", "12-34x", true)]
         [InlineData(@"(\d{2}-)?\d{3}", "1234", "123", true)]
         [InlineData(@"(\d{2}-)?\d{3}", "12-345", "12-345", true)]
         [InlineData(@"(ab|cd)?-\d", "cd-5", "cd-5")]

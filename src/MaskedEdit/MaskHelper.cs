@@ -2477,10 +2477,13 @@ namespace SolmeTix.MaskedEdit
                         // An empty optional slot still had a one-character span, so its old width
                         // counts as 1.
                         int mask = !groupMask.IsOptional || !string.IsNullOrEmpty(property.MaskData) ? groupMask.MaskData.Length : 1;
-                        int difference = passedGroupProperty[keyProperty].Length - mask;
+                        // Data shorter than the slot's minimum is padded with prompts, as for a slot
+                        // outside a group.
+                        string passedData = passedGroupProperty[keyProperty].PadRight(groupMask.MinimumRepetition, maskedEdit.PromptChar);
+                        int difference = passedData.Length - mask;
                         groupMask.EndIndex += difference;
                         int maskLength = groupMask.MaskData.Length;
-                        groupMask.MaskData = passedGroupProperty[keyProperty];
+                        groupMask.MaskData = passedData;
                         if (groupMask.MaskData.Length - maskLength > 0)
                         {
                             UpdateIndexForInnerGroup(groupProperty, groupProperty.GroupCollection.IndexOf(keyProperty) + 1,
