@@ -131,6 +131,15 @@ namespace SolmeTix.MaskedEdit.Tests
             untyped.PasswordChar = '*';
             untyped.Type("5");
             Assert.Equal("5", untyped.Value);
+
+            var trailing = Host.Field(@"\d{3}(-\d{4})?", MaskType.RegEx, MaskFormat.IncludeLiteralsAndExcludePrompts);
+            trailing.PasswordChar = '*';
+            trailing.Type("123");
+            Assert.Equal("123", trailing.Value);
+            trailing.Type("-4567");
+            Assert.Equal("123-4567", trailing.Value);
+            trailing.PasswordChar = char.MinValue;
+            Assert.Equal("123-4567", trailing.Text);
         }
 
         [Fact]

@@ -4245,13 +4245,15 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
-        /// A required group, or an optional alternation group with typed data. An optional group
-        /// without alternation holds its literals untyped, so it adds nothing.
+        /// A required group, or an optional group that the text shows, meaning it takes width before
+        /// the next element or the end of the text. An untyped optional group takes none, so it adds
+        /// nothing, though it may hold its literals.
         /// </summary>
         private bool AddsGroupSlots(MaskProperties property)
         {
-            return property.GroupCollection.Count > 0 && (!property.IsOptional || property.IsAlternation &&
-                GetDataFromCurrentMask(property.GroupCollection[property.CurrentGroupMaskIndex]).Length > 0);
+            int next = maskedEdit.MaskWrapper.IndexOf(property) + 1;
+            return property.GroupCollection.Count > 0 && (!property.IsOptional || next > 0 && property.StartIndex <
+                (next < maskedEdit.MaskWrapper.Count ? maskedEdit.MaskWrapper[next].StartIndex : maskedEdit.MaskedText.Length));
         }
 
         /// <summary>
