@@ -140,6 +140,11 @@ namespace SolmeTix.MaskedEdit.Tests
             Assert.Equal("123-4567", trailing.Value);
             trailing.PasswordChar = char.MinValue;
             Assert.Equal("123-4567", trailing.Text);
+
+            var nested = Host.Field(@"(x(ab|cd)?\d)?y", MaskType.RegEx, MaskFormat.IncludeLiteralsAndExcludePrompts);
+            nested.PasswordChar = '*';
+            nested.Type("xab1");
+            Assert.Equal("xab1y", nested.Value);
         }
 
         [Fact]

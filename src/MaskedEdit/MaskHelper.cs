@@ -4245,14 +4245,15 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
-        /// A required group, or an optional group that the text shows, meaning it takes width before
-        /// the next element or the end of the text. An untyped optional group takes none, so it adds
-        /// nothing, though it may hold its literals.
+        /// A required group, or an optional group that the text shows: one inside another group,
+        /// which GenerateMaskText always renders, or one that takes width before the next element
+        /// or the end of the text. An untyped optional group takes none, so it adds nothing, though
+        /// it may hold its literals.
         /// </summary>
         private bool AddsGroupSlots(MaskProperties property)
         {
             int next = maskedEdit.MaskWrapper.IndexOf(property) + 1;
-            return property.GroupCollection.Count > 0 && (!property.IsOptional || next > 0 && property.StartIndex <
+            return property.GroupCollection.Count > 0 && (!property.IsOptional || next == 0 || property.StartIndex <
                 (next < maskedEdit.MaskWrapper.Count ? maskedEdit.MaskWrapper[next].StartIndex : maskedEdit.MaskedText.Length));
         }
 
