@@ -3802,11 +3802,10 @@ namespace SolmeTix.MaskedEdit
                 MaskProperties currentProperty = GetInnerMaskProperty(property, caretIndex, groupIndex, true);
                 if (currentProperty != null)
                 {
-                    // An optional group with nothing typed shows nothing, nor does one whose end
-                    // touches the next element's start, so none of the text is its own.
-                    int next = maskedEdit.MaskWrapper.IndexOf(property) + 1;
+                    // An optional group with nothing typed shows nothing, nor does one that takes no
+                    // width in the text, so none of the text is its own.
                     int currentIndex = property.IsOptional && (inputEnteredLength.Trim(maskedEdit.PromptChar).Length == 0 ||
-                        next > 0 && next < maskedEdit.MaskWrapper.Count && property.EndIndex == maskedEdit.MaskWrapper[next].StartIndex) ? 0
+                        !TakesWidthInText(property)) ? 0
                         : RetrieveMaskLength(property.GroupCollection[currentGroupIndex]).Length;
                     int totalLength = RetrieveMaskLength(property.GroupCollection[groupIndex]).Length;
                     if (string.IsNullOrEmpty(currentGroupData))
@@ -4245,16 +4244,23 @@ namespace SolmeTix.MaskedEdit
         }
 
         /// <summary>
-        /// A required group, or an optional group that the text shows: one inside another group,
-        /// which GenerateMaskText always renders, or one that takes width before the next element
-        /// or the end of the text. An untyped optional group takes none, so it adds nothing, though
-        /// it may hold its literals.
+        /// A required group, or an optional group that the text shows. An untyped optional group
+        /// takes no width, so it adds nothing, though it may hold its literals.
         /// </summary>
         private bool AddsGroupSlots(MaskProperties property)
         {
+            return property.GroupCollection.Count > 0 && (!property.IsOptional || TakesWidthInText(property));
+        }
+
+        /// <summary>
+        /// An element inside a group, which GenerateMaskText always renders, or one that starts
+        /// before the next element, or before the end of the text when it is the last.
+        /// </summary>
+        private bool TakesWidthInText(MaskProperties property)
+        {
             int next = maskedEdit.MaskWrapper.IndexOf(property) + 1;
-            return property.GroupCollection.Count > 0 && (!property.IsOptional || next == 0 || property.StartIndex <
-                (next < maskedEdit.MaskWrapper.Count ? maskedEdit.MaskWrapper[next].StartIndex : maskedEdit.MaskedText.Length));
+            return next == 0 || property.StartIndex <
+                (next < maskedEdit.MaskWrapper.Count ? maskedEdit.MaskWrapper[next].StartIndex : maskedEdit.MaskedText.Length);
         }
 
         /// <summary>
