@@ -2382,9 +2382,10 @@ namespace SolmeTix.MaskedEdit
                         canRetrieveInnerElement = false;
                         MaskProperties innerProperty = GetMaskProperty(caretIndex, true, false);
                         canRetrieveInnerElement = true;
-                        // An alternation group holds a prompt for each untyped literal, and the
-                        // typed literal takes its place.
-                        if (!innerProperty.IsOptional || (innerProperty.IsOptional && text.Contains(property.MaskData)) ||
+                        // The typed literal takes the place of the one a required group, or an
+                        // optional group that shows it at the caret, already has in the text, or of
+                        // the prompt an alternation group holds for each untyped literal.
+                        if (!innerProperty.IsOptional || (innerProperty.IsOptional && caretIndex < text.Length && text[caretIndex].ToString() == property.MaskData) ||
                             innerProperty.IsAlternation && caretIndex < text.Length && text[caretIndex] == maskedEdit.PromptChar)
                             text = text.Remove(caretIndex, 1);
                         maskedEdit.MaskedText = text.Insert(caretIndex, typedChar.ToString());
