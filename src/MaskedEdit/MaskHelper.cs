@@ -3971,7 +3971,7 @@ namespace SolmeTix.MaskedEdit
                         }
                         else
                         {
-                            innerProperty.MaskData = innerProperty.MaskData + innerProperty.RegularExpression;
+                            innerProperty.MaskData = innerProperty.MaskData + innerProperty.RegularExpression.TrimStart(new char[] { '\\' });
                         }
                     }
                 }
