@@ -49,6 +49,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(ab|cd)?-\d", "cd-5", "cd-5")]
         [InlineData(@"\d{2}/\d{2}(/\d{4})?", "12/31/2026\b\b\b\b\b", "12/31")]
         [InlineData(@"(\(\d{3}\) )?\d{3}-\d{4}", "(5551234567", "(555) 123-4567")]
+        [InlineData(@"(a\d)?(b\d)?\d", "a1", "a1_")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

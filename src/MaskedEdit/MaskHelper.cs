@@ -2816,7 +2816,9 @@ namespace SolmeTix.MaskedEdit
             string text = string.Empty;
             foreach (MaskProperties property in maskedEdit.MaskWrapper)
             {
-                if (property.IsGrouping)
+                // An optional group that starts where the next element starts, or at the end of
+                // the text with no width of its own, has nothing typed to show.
+                if (property.IsGrouping && (!property.IsOptional || TakesWidthInText(property) || property.EndIndex > property.StartIndex))
                 {
                     for (int i = 0; i < property.GroupCollection.Count; i++)
                     {
