@@ -49,7 +49,9 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(ab|cd)?-\d", "cd-5", "cd-5")]
         [InlineData(@"\d{2}/\d{2}(/\d{4})?", "12/31/2026\b\b\b\b\b", "12/31")]
         [InlineData(@"(\(\d{3}\) )?\d{3}-\d{4}", "(5551234567", "(555) 123-4567")]
+        [InlineData(@"\d{2}(:\d{2})?(:\d{2})?", "12:34:56\b\b\b", "12:34")]
         [InlineData(@"(a\d)?(b\d)?\d", "a1", "a1_")]
+        [InlineData(@"(a\d)?(b\d)?\d", "b23", "b23")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

@@ -1332,6 +1332,14 @@ namespace SolmeTix.MaskedEdit
             else if (!isMatched && quantifiersCollection.Count > 0 && CanUpdateQunatifier(caretIndex) && !property.IsGrouping)
             {
                 int index = MatchWithPrevOptionalMask(typedChar, caretIndex);
+                // An optional group that can't take the character passes it to the next optional
+                // element at the caret, so (a\d)?(b\d)?\d opens its second group with a b.
+                while (index >= 0 && maskedEdit.MaskWrapper[index].GroupCollection.Count > 0)
+                {
+                    if (FindExactMatch(caretIndex, typedChar, index)) return true;
+                    index = MatchWithPrevOptionalMask(typedChar, caretIndex, index + 1);
+                    if (index < 0) return false;
+                }
                 return FindExactMatch(caretIndex, typedChar, index >= 0 ? index : maskedEdit.MaskWrapper.IndexOf(property));
             }
             return isMatched;
@@ -2388,6 +2396,17 @@ namespace SolmeTix.MaskedEdit
                         if (!innerProperty.IsOptional || (innerProperty.IsOptional && caretIndex < text.Length && text[caretIndex].ToString() == property.MaskData) ||
                             innerProperty.IsAlternation && caretIndex < text.Length && text[caretIndex] == maskedEdit.PromptChar)
                             text = text.Remove(caretIndex, 1);
+                        else
+                        {
+                            // Of several optional groups at the caret that take no width, the
+                            // first that takes the literal opens whole, as before a required element.
+                            int groupIndex = MatchWithPrevOptionalMask(typedChar, caretIndex);
+                            for (; groupIndex >= 0 && groupIndex < maskedEdit.MaskWrapper.IndexOf(innerProperty);
+                                groupIndex = MatchWithPrevOptionalMask(typedChar, caretIndex, groupIndex + 1))
+                            {
+                                if (FindExactMatch(caretIndex, typedChar, groupIndex)) return;
+                            }
+                        }
                         maskedEdit.MaskedText = text.Insert(caretIndex, typedChar.ToString());
                     }
                     else
@@ -2430,12 +2449,13 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// Index of the optional element spanning the caret, if typedChar fits its pattern or it is
-        /// a group. Otherwise -1. Only the first optional element spanning the caret is checked.
+        /// a group. Otherwise -1. Only the first optional element from fromIndex spanning the caret is
+        /// checked.
         /// </summary>
-        private int MatchWithPrevOptionalMask(char typedChar, int caretIndex)
+        private int MatchWithPrevOptionalMask(char typedChar, int caretIndex, int fromIndex = 0)
         {
             int optionalMaskIndex = -1;
-            foreach (MaskProperties property in maskedEdit.MaskWrapper)
+            foreach (MaskProperties property in maskedEdit.MaskWrapper.Skip(fromIndex))
             {
                 if (property.IsOptional && (caretIndex >= property.StartIndex && caretIndex <= property.EndIndex))
                 {
