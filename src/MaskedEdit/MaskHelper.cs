@@ -2968,12 +2968,17 @@ namespace SolmeTix.MaskedEdit
             }
             return property;
         }
+        /// <summary>
+        /// Last prompt element or group before index, passing over an optional group that takes no
+        /// width in the text, or the element at index itself when none exists.
+        /// </summary>
         MaskProperties GetPrevPromtMask(int index)
         {
             MaskProperties property = maskedEdit.MaskWrapper[index];
             for (int i = index - 1; i >= 0; i--)
             {
-                if (maskedEdit.MaskWrapper[i].IsPromptChar == true || maskedEdit.MaskWrapper[i].IsGrouping)
+                if (maskedEdit.MaskWrapper[i].IsPromptChar == true || maskedEdit.MaskWrapper[i].IsGrouping &&
+                    (!maskedEdit.MaskWrapper[i].IsOptional || TakesWidthInText(maskedEdit.MaskWrapper[i])))
                 {
                     property = maskedEdit.MaskWrapper[i];
                     break;
