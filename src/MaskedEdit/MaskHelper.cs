@@ -564,10 +564,12 @@ namespace SolmeTix.MaskedEdit
                 canRetrieveInnerElement = false;
                 MaskProperties innerProperty = GetMaskProperty(caretIndex + textDiff, true, false, false, true);
                 canRetrieveInnerElement = true;
-                string generatedData = GetDataFromCurrentMask(innerProperty.GroupCollection[innerProperty.CurrentGroupMaskIndex]);
+                string generatedData = GetDataFromCurrentMask(innerProperty.GroupCollection[innerProperty.CurrentGroupMaskIndex],
+                    innerProperty.IsOptional && caretIndex == innerProperty.StartIndex, true);
                 string currentData = maskedEdit.MaskedText;
                 // If an optional group's active alternative now holds no data, the whole group
-                // slice is removed from the text.
+                // slice is removed from the text. Once the caret is back at the group's start, the
+                // literals the group shows count as no data, as for a backspace over a literal.
                 if (innerProperty.IsOptional && generatedData.Length == 0)
                 {
                     RemoveOptionalData(innerProperty, currentData);
