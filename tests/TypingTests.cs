@@ -54,6 +54,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(a\d)?(b\d)?\d", "b23", "b23")]
         [InlineData(@"(\d{2}-\d{2})?x", "x\b", "x")]
         [InlineData(@"(\d{2}-\d{2})?x", "12\b\b", "x")]
+        [InlineData(@"(\d{2}-)?\d", "12", "12-_")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

@@ -1845,6 +1845,9 @@ namespace SolmeTix.MaskedEdit
                         isMatched = MatchGroup(property, typedChar, caretIndex, isAnyCharMatched, startIndex, ref remainingData, ref endIndex);
                         if (!isMatched)
                         {
+                            // The data of the elements after the group goes back into remainingData,
+                            // so what they were given is reset, as after a failed slot.
+                            UpdateFailedMask(property);
                             endIndex--;
                         }
                         else
