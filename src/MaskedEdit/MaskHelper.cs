@@ -1914,7 +1914,14 @@ namespace SolmeTix.MaskedEdit
             }
             if (isMatched)
             {
+                // The typed character ends what the last element of the range took, if it took
+                // any, so the caret goes after it, past a literal that a group opened before it.
+                MaskProperties last = maskedEdit.MaskWrapper[startIndex];
+                bool endsLast = !canUpdateFirst && updatedProperties.TryGetValue(last, out string lastData) &&
+                    lastData.Trim(maskedEdit.PromptChar).Length > 0;
                 int index = UpdateMatchedMaskData(updatedProperties, isAnyCharMatched);
+                if (endsLast)
+                    index = last.StartIndex + last.MaskData.TrimEnd(maskedEdit.PromptChar).Length - 1;
                 if (!maskedEdit.UsesPasswordDelay && index < maskedEdit.MaskedText.Length)
                     maskedEdit.SetSelection(index + 1);
                 maskedEdit.IsRendered = false;
@@ -2486,7 +2493,11 @@ namespace SolmeTix.MaskedEdit
         {
             bool isMatched = false;
             int maskIndex = maskedEdit.MaskWrapper.IndexOf(property);
-            remainingData = GenerateTextForGrouping(property.GroupCollection[property.CurrentGroupMaskIndex], typedChar, caretIndex, false) + remainingData;
+            MaskProperties current = property.GroupCollection[property.CurrentGroupMaskIndex];
+            string groupData = GenerateTextForGrouping(current, typedChar, caretIndex, false);
+            // Data moved back from a later element goes before the literals that end the group.
+            remainingData = groupData.Insert(groupData.Length - (maskIndex < unchangedEndIndex ? TrailingLiteralLength(current, groupData) : 0),
+                remainingData);
             foreach (MaskProperties groupProperty in property.GroupCollection)
             {
                 Dictionary<MaskProperties, string> passedGroupProperty = new Dictionary<MaskProperties, string>();
@@ -2605,6 +2616,16 @@ namespace SolmeTix.MaskedEdit
             if (!typeCharIncluded && includeTypedChar)
                 result += typedChar;
             return result;
+        }
+
+        /// <summary>
+        /// Length of the literals that end an alternative after a slot, when data ends with them.
+        /// </summary>
+        private static int TrailingLiteralLength(MaskProperties alternative, string data)
+        {
+            List<MaskProperties> literals = alternative.GroupCollection.Reverse().TakeWhile(element => element.IsLiteral == true).ToList();
+            string trailing = string.Concat(literals.Select(element => element.MaskData).Reverse());
+            return literals.Count < alternative.GroupCollection.Count && trailing.Length > 0 && data.EndsWith(trailing) ? trailing.Length : 0;
         }
 
         /// <summary>
