@@ -2493,17 +2493,17 @@ namespace SolmeTix.MaskedEdit
         {
             bool isMatched = false;
             int maskIndex = maskedEdit.MaskWrapper.IndexOf(property);
+            // Data moved back from a later element goes before the literals that end the group.
+            bool isMovedBack = maskIndex < unchangedEndIndex;
             MaskProperties current = property.GroupCollection[property.CurrentGroupMaskIndex];
             string groupData = GenerateTextForGrouping(current, typedChar, caretIndex, false);
-            // Data moved back from a later element goes before the literals that end the group.
-            remainingData = groupData.Insert(groupData.Length - (maskIndex < unchangedEndIndex ? TrailingLiteralLength(current, groupData) : 0),
-                remainingData);
+            remainingData = groupData.Insert(groupData.Length - (isMovedBack ? TrailingLiteralLength(current, groupData) : 0), remainingData);
             foreach (MaskProperties groupProperty in property.GroupCollection)
             {
                 Dictionary<MaskProperties, string> passedGroupProperty = new Dictionary<MaskProperties, string>();
                 isMatched = BackTrackGrouping(groupProperty, ref remainingData, passedGroupProperty, caretIndex, typedChar);
                 // Data moved back into the group from a later element must fill the group's slots.
-                if (maskIndex < unchangedEndIndex && passedGroupProperty.Any(passed => passed.Value.Length < passed.Key.MinimumRepetition))
+                if (isMovedBack && passedGroupProperty.Any(passed => passed.Value.Length < passed.Key.MinimumRepetition))
                     isMatched = false;
                 if (isMatched && string.IsNullOrEmpty(remainingData))
                 {
@@ -2864,7 +2864,7 @@ namespace SolmeTix.MaskedEdit
             {
                 // An optional group that starts where the next element starts, or at the end of
                 // the text with no width of its own, has nothing typed to show.
-                if (property.IsGrouping && (!property.IsOptional || TakesWidthInText(property) || property.EndIndex > property.StartIndex))
+                if (property.IsGrouping && (AddsGroupSlots(property) || property.EndIndex > property.StartIndex))
                 {
                     for (int i = 0; i < property.GroupCollection.Count; i++)
                     {
@@ -3003,8 +3003,7 @@ namespace SolmeTix.MaskedEdit
             MaskProperties property = maskedEdit.MaskWrapper[index];
             for (int i = index - 1; i >= 0; i--)
             {
-                if (maskedEdit.MaskWrapper[i].IsPromptChar == true || maskedEdit.MaskWrapper[i].IsGrouping &&
-                    (!maskedEdit.MaskWrapper[i].IsOptional || TakesWidthInText(maskedEdit.MaskWrapper[i])))
+                if (maskedEdit.MaskWrapper[i].IsPromptChar == true || maskedEdit.MaskWrapper[i].IsGrouping && AddsGroupSlots(maskedEdit.MaskWrapper[i]))
                 {
                     property = maskedEdit.MaskWrapper[i];
                     break;
