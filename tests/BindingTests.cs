@@ -41,6 +41,35 @@ namespace SolmeTix.MaskedEdit.Tests
         }
 
         [Fact]
+        public void AFramesTextIsKeptWhenARegExMaskComesWithAnotherFormat()
+        {
+            var field = new MaskedEdit();
+            var frame = new MaskedEditorFrame
+            {
+                Text = "XY-123",
+                Mask = @"[A-Z]{2}-\d{3}",
+                MaskType = MaskType.RegEx,
+                MaskFormat = MaskFormat.IncludeLiteralsAndExcludePrompts,
+            };
+            Host.Attach(field, frame);
+            Assert.Equal("XY-123", field.Text);
+            Assert.Equal("XY-123", frame.Text);
+            field.BecomeFirstResponder();
+            field.Type("\b9");
+            Assert.Equal("XY-129", field.Text);
+            Assert.Equal("XY-129", frame.Text);
+
+            var later = new MaskedEdit();
+            var laterFrame = new MaskedEditorFrame();
+            Host.Attach(later, laterFrame);
+            laterFrame.Text = "5551234";
+            laterFrame.MaskType = MaskType.RegEx;
+            laterFrame.MaskFormat = MaskFormat.IncludeLiteralsAndExcludePrompts;
+            laterFrame.Mask = @"\d{3}-\d{4}";
+            Assert.Equal("555-1234", later.Text);
+        }
+
+        [Fact]
         public void ThePasswordInputTypeTurnsSecureEntryOnAndAnotherTypeOff()
         {
             var field = new MaskedEdit();

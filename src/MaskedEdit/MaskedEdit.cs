@@ -124,7 +124,10 @@ namespace SolmeTix.MaskedEdit
             {
                 if (valueMaskFormat == value) return;
                 valueMaskFormat = value;
-                maskHelper.SetValueFromText();
+                // Without a mask the format changes nothing, and the text may be cleared while a
+                // MaskType change waits for the mask to replay Value.
+                if (!string.IsNullOrEmpty(Mask))
+                    maskHelper.SetValueFromText();
             }
         }
 
