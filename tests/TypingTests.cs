@@ -300,6 +300,15 @@ namespace SolmeTix.MaskedEdit.Tests
             frame.MaskFormat = MaskFormat.IncludeLiteralsAndPrompts;
             Assert.Equal("555-1234567", field.Value);
             Assert.Equal(field.Value, frame.Text);
+
+            // Nothing of the old mask's variable slots is left to take a key.
+            var digits = new MaskedEditorFrame { Mask = @"\d+", MaskType = MaskType.RegEx };
+            var letters = new MaskedEdit();
+            Host.Attach(letters, digits);
+            letters.BecomeFirstResponder();
+            digits.Mask = "[a-c]?";
+            letters.Type("5");
+            Assert.Equal("", letters.Text);
         }
     }
 }

@@ -1384,6 +1384,7 @@ namespace SolmeTix.MaskedEdit
             if (maskedEdit.Mask != null)
             {
                 maskedEdit.MaskWrapper.Clear();
+                quantifiersCollection.Clear();
                 if (maskedEdit.Value != null && !string.IsNullOrEmpty(maskedEdit.Value.ToString()))
                 {
                     maskedEdit.IsValueSetBeforeMask = true;
