@@ -12,6 +12,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData("<LL>LL", "aBbCD", "abCD")]
         [InlineData("99#", "1 -", "1 -")]
         [InlineData("aCl", "1 x", "1 x")]
+        [InlineData("CCC", "a1b", "ab_")]
         [InlineData("(000)", "(12)3", "(123)")]
         [InlineData(@"\0\A-0", "7", "0A-7")]
         public void TypingIntoAFixedMask(string mask, string keys, string text)

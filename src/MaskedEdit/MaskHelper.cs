@@ -337,7 +337,7 @@ namespace SolmeTix.MaskedEdit
                             maskProperties.IsOptional = true;
                             maskProperties.IsAlphaNumeric = true;
                             maskProperties.IsUpperCase = isUpper;
-                            maskProperties.RegularExpression = @"[\s\p{Ll}\p{Lu}\p{Lt}\p{Lm}\p{Lo}]?";
+                            maskProperties.RegularExpression = @"[\s\p{Ll}\p{Lu}\p{Lt}\p{Lm}\p{Lo}]";
                         }
                         maskedEdit.MaskWrapper.Add(maskProperties);
                         isEscapeChar = false;
