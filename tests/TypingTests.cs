@@ -9,7 +9,7 @@ namespace SolmeTix.MaskedEdit.Tests
     {
         [Theory]
         [InlineData(">AA-00", "ab12", "AB-12")]
-        [InlineData("<LL>LL", "aBbCD", "abCD")]
+        [InlineData("<LL>LL", "aBbCD", "abBC")]
         [InlineData("99#", "1 -", "1 -")]
         [InlineData("aCl", "1 x", "1 x")]
         [InlineData("CCC", "a1b", "ab_")]
@@ -26,6 +26,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"\d{3}-\d{2,4}", "12345678", "123-4567")]
         [InlineData(@"(ab|cd)\d", "cd5", "cd5")]
         [InlineData(@"[A-C]\w\s\d", "Bx 5", "Bx 5")]
+        [InlineData(@"<\w\w", "AB", "aB")]
         [InlineData(@"\d+", "12345", "12345")]
         [InlineData(@"\d{2,}", "1234", "1234")]
         [InlineData(@"a?\d", "a1", "a1")]

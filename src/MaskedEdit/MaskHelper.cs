@@ -3013,15 +3013,15 @@ namespace SolmeTix.MaskedEdit
             return property;
         }
         /// <summary>
-        /// Inserts typedChar into a RegEx slot if it matches the slot's pattern, after upper-casing
-        /// when the slot forces case. A full slot with the caret on a boundary first offers the
+        /// Inserts typedChar into a RegEx slot if it matches the slot's pattern, after changing its
+        /// case when the slot forces case. A full slot with the caret on a boundary first offers the
         /// character to the neighbour. The caret position is clamped into the slot's typed part,
         /// and the slot is padded to its minimum. Its growth is then carried to later elements.
         /// </summary>
         bool MatchRegExInput(char typedChar, MaskProperties property, int caretIndex)
         {
-            if (property.IsUpperCase == true)
-                typedChar = typedChar.ToString().ToUpper()[0];
+            if (property.IsUpperCase != null)
+                typedChar = property.IsUpperCase == true ? typedChar.ToString().ToUpper()[0] : typedChar.ToString().ToLower()[0];
             if (IsMatch(typedChar.ToString(), property.RegularExpression))
             {
                 string tempMaskData = property.MaskData.TrimEnd(new char[] { maskedEdit.PromptChar });
@@ -3211,10 +3211,11 @@ namespace SolmeTix.MaskedEdit
             }
             else
             {
+                // A forced case applies before the match, so [A-Z] takes a typed a as A.
+                if (property.IsUpperCase != null)
+                    typedChar = property.IsUpperCase == true ? typedChar.ToString().ToUpper()[0] : typedChar.ToString().ToLower()[0];
                 if (maskedEdit.MaskType == MaskType.None && IsMatch(typedChar.ToString(), property.RegularExpression))
                 {
-                    if (property.IsUpperCase == true)
-                        typedChar = typedChar.ToString().ToUpper()[0];
                     property.MaskData = typedChar.ToString();
                     if (maskedEdit.EnablePasswordDelay)
                         maskedEdit.CharPosition = caretIndex;
