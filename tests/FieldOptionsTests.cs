@@ -96,6 +96,8 @@ namespace SolmeTix.MaskedEdit.Tests
             field.Type("12345");
             Assert.Equal("**-***_", field.Text);
             Assert.Equal("12345", field.Value);
+            field.ValueMaskFormat = MaskFormat.IncludeLiteralsAndPrompts;
+            Assert.Equal("12-345_", field.Value);
         }
 
         [Fact]

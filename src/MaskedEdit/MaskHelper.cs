@@ -780,15 +780,15 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// Pushes the value derived from the text in the format chosen by ValueMaskFormat. In
-        /// password mode, formats that would expose MaskedText use GetValueString instead. That
-        /// method reads the real characters from MaskData, while MaskedText holds only
-        /// PasswordChar.
+        /// password mode, formats that would expose MaskedText read the real characters from
+        /// MaskData instead, through GenerateTextForPassword or GetValueString, while MaskedText
+        /// holds only PasswordChar.
         /// </summary>
         internal void SetValueFromText()
         {
             string value = string.Empty;
-            // In password mode MaskedText holds PasswordChar, so the RegEx branches read the real
-            // characters from MaskData.
+            // In password mode MaskedText holds PasswordChar, so the real characters are read
+            // from MaskData.
             string text = maskedEdit.PasswordChar == char.MinValue ? maskedEdit.MaskedText : GenerateTextForPassword(false);
 
             if (string.IsNullOrEmpty(maskedEdit.Mask))
@@ -802,10 +802,7 @@ namespace SolmeTix.MaskedEdit
             {
                 if (maskedEdit.ValueMaskFormat == MaskFormat.IncludeLiteralsAndPrompts)
                 {
-                    if (maskedEdit.PasswordChar == char.MinValue)
-                        maskedEdit.UpdateValue(maskedEdit.MaskedText, false);
-                    else
-                        maskedEdit.UpdateValue(GetValueString(), false);
+                    maskedEdit.UpdateValue(text, false);
                     return;
                 }
                 else if (maskedEdit.ValueMaskFormat == MaskFormat.IncludeLiteralsAndExcludePrompts)
