@@ -2511,7 +2511,7 @@ namespace SolmeTix.MaskedEdit
 
                         // An empty optional slot still had a one-character span, so its old width
                         // counts as 1.
-                        int mask = !groupMask.IsOptional || !string.IsNullOrEmpty(property.MaskData) ? groupMask.MaskData.Length : 1;
+                        int mask = !groupMask.IsOptional || !string.IsNullOrEmpty(groupMask.MaskData) ? groupMask.MaskData.Length : 1;
                         // Data shorter than the slot's minimum is padded with prompts, as for a slot
                         // outside a group.
                         string passedData = passedGroupProperty[keyProperty].PadRight(groupMask.MinimumRepetition, maskedEdit.PromptChar);
