@@ -30,7 +30,7 @@ namespace SolmeTix.MaskedEdit
             if (Frame.DisplayHint != null)
                 UpdateHint();
             // Assigned as a delegate rather than an event, so it replaces any earlier ShouldReturn
-            // handler; Unbind does not clear it.
+            // handler; Unbind clears it.
             View.ShouldReturn = OnViewShouldReturn;
             UpdateKeyboardType();
             UpdateKeyboardReturnKey();
@@ -55,6 +55,7 @@ namespace SolmeTix.MaskedEdit
             View.EditingDidBegin -= OnEditingDidBegin;
             View.EditingDidEnd -= OnEditingDidEnd;
             View.ValueChanged -= View_ValueChanged;
+            View.ShouldReturn = null;
             base.Unbind();
         }
 
