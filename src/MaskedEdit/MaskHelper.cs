@@ -1934,9 +1934,8 @@ namespace SolmeTix.MaskedEdit
 
         /// <summary>
         /// True when some variable element could take a character at the caret. The caret must be
-        /// inside it, or it must be optional, or the caret must be within its maximum length. For a
-        /// finite maximum the bound is caretIndex + MaximumRepetition, so the last condition always
-        /// holds.
+        /// inside it, or it must be optional, or the caret must be within its maximum length from
+        /// its start.
         /// </summary>
         private bool CanUpdateQunatifier(int caretIndex)
         {
@@ -1946,7 +1945,7 @@ namespace SolmeTix.MaskedEdit
                 MaskProperties properties = quantifiersCollection[index];
 
                 int maxQuantifierValue = properties.MaximumRepetition == int.MaxValue
-                    ? properties.MaximumRepetition : caretIndex + properties.MaximumRepetition;
+                    ? properties.MaximumRepetition : properties.StartIndex + properties.MaximumRepetition;
                 if ((caretIndex >= properties.StartIndex &&
                     caretIndex <= properties.EndIndex) || properties.IsOptional || caretIndex <= maxQuantifierValue - 1)
                 {
