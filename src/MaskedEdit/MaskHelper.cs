@@ -1543,10 +1543,7 @@ namespace SolmeTix.MaskedEdit
                         foreach (char c in maskedEdit.Text)
                         {
                             if (c == maskedEdit.PromptChar) break;
-                            // LastIndexOf finds the last occurrence anywhere in the text, not the
-                            // current position. A repeated character later in the text can push
-                            // the caret further right.
-                            lastIndex = maskedEdit.Text.LastIndexOf(c);
+                            lastIndex++;
                         }
                     }
                     else
