@@ -147,6 +147,14 @@ namespace SolmeTix.MaskedEdit.Tests
             nested.PasswordChar = '*';
             nested.Type("xab1");
             Assert.Equal("xab1y", nested.Value);
+
+            // A key that no alternative takes leaves the group's data as it was.
+            var refused = Host.Field(@"(ab|cd)?\d", MaskType.RegEx);
+            refused.Type("a");
+            refused.Select(0, 0);
+            refused.Type("9");
+            refused.PasswordChar = '*';
+            Assert.Equal("a__", refused.Text);
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace SolmeTix.MaskedEdit.Tests
         [InlineData(@"(\d{2}-)?\d", "12", "12-_")]
         [InlineData(@"(\d{1,3}-)?\d", "1234", "123-4")]
         [InlineData(@"(a\d*|b\d*)?x", "a268x\b", "a26x")]
+        [InlineData(@"(a\d{1,3}c|b)\d", "a12c5", "a12c5")]
         public void TypingIntoARegExMask(string mask, string keys, string text, bool hideOptionalPrompt = false)
         {
             var field = Host.Field(mask, MaskType.RegEx);

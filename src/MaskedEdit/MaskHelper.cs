@@ -3827,7 +3827,7 @@ namespace SolmeTix.MaskedEdit
         /// that alternative's empty template, the indexes shift, and the cached data is replayed
         /// through MatchWithMask. The first alternative that accepts it stays. On a failed attempt,
         /// the index shift is reverted and the previous alternative's slots are reset. If none
-        /// accepts it, the original alternative and text state are restored, and an exact-match
+        /// accepts it, the original alternative, its slots' data and the text are restored, and an exact-match
         /// re-flow is tried when a group precedes the caret.
         /// </summary>
         private bool UpdateGrouping(MaskProperties property, int caretIndex, char typedChar)
@@ -3845,6 +3845,7 @@ namespace SolmeTix.MaskedEdit
             int currentGroupIndex = property.CurrentGroupMaskIndex;
             int originalGroupIndex = property.CurrentGroupMaskIndex;
             string inputEnteredLength = RetrieveMaskLength(property.GroupCollection[currentGroupIndex]);
+            List<string> originalData = property.GroupCollection[originalGroupIndex].GroupCollection.Select(element => element.MaskData).ToList();
             for (int groupIndex = 0; groupIndex < property.GroupCollection.Count; groupIndex++)
             {
                 MaskProperties currentProperty = GetInnerMaskProperty(property, caretIndex, groupIndex, true);
@@ -3878,6 +3879,9 @@ namespace SolmeTix.MaskedEdit
                         property.EndIndex += difference;
                         UpdateAdjacentMaskPeoprtyIndex(difference, maskedEdit.MaskWrapper.IndexOf(property) + 1);
                     }
+                    // The group's text was blanked above, so its slots are emptied too before the
+                    // replay; data left in them would be typed twice.
+                    ResetGroupMask(property.GroupCollection[groupIndex]);
                     match = UpdateMaskGroup(property, caretIndex, groupIndex);
                     if (match)
                     {
@@ -3912,6 +3916,8 @@ namespace SolmeTix.MaskedEdit
             if (match)
                 return false;
             property.CurrentGroupMaskIndex = originalGroupIndex;
+            for (int index = 0; index < originalData.Count; index++)
+                property.GroupCollection[originalGroupIndex].GroupCollection[index].MaskData = originalData[index];
             maskedEdit.MaskedText = originalText;
             maskedEdit.SetSelection(oldSelection);
             maskedEdit.PreviousText = oldText;
