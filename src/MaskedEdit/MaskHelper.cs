@@ -3827,8 +3827,8 @@ namespace SolmeTix.MaskedEdit
         /// that alternative's empty template, the indexes shift, and the cached data is replayed
         /// through MatchWithMask. The first alternative that accepts it stays. On a failed attempt,
         /// the index shift is reverted and the previous alternative's slots are reset. If none
-        /// accepts it, the original alternative, its slots' data and the text are restored, and an exact-match
-        /// re-flow is tried when a group precedes the caret.
+        /// accepts it, the original alternative, its slots' data and the text are restored, and
+        /// an exact-match re-flow is tried when a group precedes the caret.
         /// </summary>
         private bool UpdateGrouping(MaskProperties property, int caretIndex, char typedChar)
         {
